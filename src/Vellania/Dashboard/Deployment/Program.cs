@@ -16,6 +16,7 @@ namespace Vellania.Dashboard.Deployment
 
         private static int Main(string[] args)
         {
+            Costura.AssemblyLoader.Attach();
             // The first five arguments are positional and required; the concurrency limit is
             // optional.
             if (args.Length < 5)
@@ -92,7 +93,8 @@ namespace Vellania.Dashboard.Deployment
             await Task.WhenAll(
                 Directory.EnumerateFiles(sourcePath, "*", SearchOption.AllDirectories)
                     // Sass is required for build, but not deployment
-                    .Where(fileName => !fileName.Contains("www\\vendor\\bootstrap-sass\\scss") && !fileName.Contains("www\\vendor\\font-awesome\\scss"))
+                    .Where(fileName => !fileName.Replace(Path.DirectorySeparatorChar, '\\').Contains("www\\vendor\\bootstrap-sass\\scss")
+                        && !fileName.Replace(Path.DirectorySeparatorChar, '\\').Contains("www\\vendor\\font-awesome\\scss"))
                     .Select(fileName => new SourceFile(sourcePath, fileName))
                     .Select(file => UploadFile(blobContainer, destFolder, file))
                     .ToList());
