@@ -27,6 +27,8 @@ namespace Vellania.Dashboard.Deployment.Tests
             SourceFile file = new SourceFile("C:\\site\\www", "C:\\site\\www\\css\\a.css");
 
             Assert.Equal("/css/a.css", file.FileUri);
+            // A root given with a trailing separator gives the same name.
+            Assert.Equal("/css/a.css", new SourceFile("/site/www/", "/site/www/css/a.css").FileUri);
         }
 
         [Fact]

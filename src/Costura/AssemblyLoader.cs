@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -21,7 +22,7 @@ namespace Costura
         /// Holds names that failed to resolve, so repeat requests return null without searching
         /// again.
         /// </summary>
-        static readonly Dictionary<string, bool> nullCache = new Dictionary<string, bool>();
+        static readonly ConcurrentDictionary<string, bool> nullCache = new ConcurrentDictionary<string, bool>();
 
         static AssemblyLoader()
         {
@@ -169,7 +170,7 @@ namespace Costura
             {
                 // The name is cached as missing before the fallback, so a retargetable name tries
                 // Assembly.Load only once.
-                nullCache.Add(assemblyName, true);
+                nullCache.TryAdd(assemblyName, true);
 
                 // cache missing, but inside retargetable framework assemblies
                 if (name.Flags == AssemblyNameFlags.Retargetable)

@@ -33,8 +33,9 @@ namespace Vellania.Dashboard.Deployment
             string sourcePath = args[4];
 
             int concurrencyLimit;
-            // A missing or non-numeric sixth argument falls back to 50 concurrent uploads.
-            if (args.Length < 6 || !int.TryParse(args[5], out concurrencyLimit))
+            // A missing, non-numeric or non-positive sixth argument falls back to 50 concurrent
+            // uploads.
+            if (args.Length < 6 || !int.TryParse(args[5], out concurrencyLimit) || concurrencyLimit < 1)
             {
                 concurrencyLimit = 50;
             }
@@ -154,13 +155,14 @@ namespace Vellania.Dashboard.Deployment
         public string FullPath { get; set; }
 
         /// <summary>
-        /// Removes the root path wherever it occurs and turns backslashes into URL slashes.
+        /// Removes the root path, without a trailing separator, wherever it occurs and turns
+        /// backslashes into URL slashes.
         /// </summary>
         public string FileUri => FullPath.Replace(_rootPath, string.Empty).Replace("\\", "/");
 
         public SourceFile(string rootPath, string fullPath)
         {
-            _rootPath = rootPath;
+            _rootPath = Path.TrimEndingDirectorySeparator(rootPath);
             FullPath = fullPath;
         }
     }
