@@ -20,7 +20,7 @@ grep -q " $host\$" /etc/hosts || echo "127.0.0.1 $host" >>/etc/hosts
 if [ -f run/azurite.pid ] && kill -0 "$(cat run/azurite.pid)" 2>/dev/null; then
     exit 0
 fi
-node_modules/.bin/azurite-blob --blobHost 127.0.0.1 --blobPort 443 --location run/data \
+node_modules/.bin/azurite-blob --blobHost 127.0.0.1 --blobPort 443 --location run/data --disableTelemetry \
     --cert "run/$host.pem" --key "run/$host.key" >run/azurite.log 2>&1 &
 echo $! >run/azurite.pid
 for _ in $(seq 1 100); do
