@@ -12,7 +12,7 @@ namespace Vellania.Dashboard.Deployment
     internal class Program
     {
         private static SemaphoreSlim _uploadSemaphore;
-        private static readonly CancellationTokenSource CancellationToken = new CancellationTokenSource();
+        private static readonly CancellationTokenSource UploadCancellation = new CancellationTokenSource();
 
         private static int Main(string[] args)
         {
@@ -127,7 +127,7 @@ namespace Vellania.Dashboard.Deployment
                     {
                         await blob.UploadFromStreamAsync(fileStream);
                     }
-                }, CancellationToken.Token);
+                }, UploadCancellation.Token);
             }
             catch (TaskCanceledException)
             {
@@ -138,7 +138,7 @@ namespace Vellania.Dashboard.Deployment
                 // The first failure cancels the token. Queued uploads then end with
                 // TaskCanceledException, which the catch above ignores, so only this error is
                 // reported.
-                CancellationToken.Cancel();
+                UploadCancellation.Cancel();
                 throw ex;
             }
             finally
