@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Vellania.Dashboard.Deployment
 {
@@ -27,7 +28,7 @@ namespace Vellania.Dashboard.Deployment
         {
             // Takes the text after the last dot and lowercases it, so "app.min.JS" gives "js". A
             // name with no dot gives the whole name as the key.
-            string key = path.Split('.')[path.Split('.').Length - 1]?.ToLowerInvariant();
+            string key = path.Split('.').Last()?.ToLowerInvariant();
 
             if (key == null)
             {

@@ -53,9 +53,9 @@ namespace Vellania.Dashboard.Deployment
             {
                 // Task.WaitAll wraps task failures in an AggregateException, so each inner message
                 // is printed on its own.
-                if (ex is AggregateException)
+                if (ex is AggregateException aggregate)
                 {
-                    foreach (Exception inner in ((AggregateException)ex).InnerExceptions)
+                    foreach (Exception inner in aggregate.InnerExceptions)
                     {
                         Console.Error.WriteLine(inner.Message);
                     }
