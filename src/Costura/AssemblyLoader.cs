@@ -87,9 +87,7 @@ namespace Costura
                 {
                     // This stream is not disposed here; the caller owns it.
                     MemoryStream memoryStream = new MemoryStream();
-                    {
-                        CopyTo(deflate, memoryStream);
-                    }
+                    CopyTo(deflate, memoryStream);
 
                     memoryStream.Position = 0;
                     return memoryStream;
@@ -172,7 +170,6 @@ namespace Costura
                 // Assembly.Load only once.
                 nullCache.TryAdd(assemblyName, true);
 
-                // cache missing, but inside retargetable framework assemblies
                 if (name.Flags == AssemblyNameFlags.Retargetable)
                 {
                     // Retargetable framework assemblies fall back to normal loading by name.
